@@ -385,7 +385,7 @@ namespace Torritix.TechHub.Plugins
             }
 
             // Major
-            var number = int.Parse(deviceRevision.Substring(0, 2), NumberStyles.HexNumber);
+            var number = int.Parse(deviceRevision.Substring(0, 2), NumberStyles.Integer);
             var version = new StringBuilder(number.ToString() + ".");
 
             // Minor
