@@ -52,6 +52,9 @@ namespace Torritix.TechHub.Plugins.Tests
             var storage = info[@"UsbPort_USB\VID_0781&PID_5583\4C530001230616116354"];
             Assert.Equal(("4C530001230616116354", DeviceSpeed.SuperSpeed, 900), (storage.SerialNumber, storage.UsbDeviceSpeed, storage.USBMaxBusPowerConsumptionInmA));
 
+            // A driver row named in other letter case serves its device; a service without a row leaves only the driver name empty.
+            Assert.Equal(("USB Mass Storage Device", "USBSTOR", null), (storage.Name, storage.Service, storage.DriverName));
+
             // A device that the device rows lack keeps what its port tells.
             var unlisted = info[@"UsbPort_USB\VID_0E8F&PID_0022\7&1C0FFEE&0&4"];
             Assert.Equal((null, "Gamepad", DeviceSpeed.LowSpeed, 100), (unlisted.Name, unlisted.DeviceName, unlisted.UsbDeviceSpeed, unlisted.USBMaxBusPowerConsumptionInmA));

@@ -127,7 +127,7 @@ namespace Torritix.TechHub.Plugins
         {
             // Get All USB Devices Info
             var usbDevices = new Dictionary<string, DeviceInformation>();
-            var systemDriverList = new Dictionary<string, string>();
+            var systemDriverList = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             DeviceEnumeration.GetAllDevInfoForEnumerator("USB", usbDevices);
             this.GetAllSystemDrivers(systemDriverList);
@@ -251,7 +251,7 @@ namespace Torritix.TechHub.Plugins
                 usbData.Description = "Usb";
                 usbData.Location = usbDevice.Location;
                 usbData.Service = usbDevice.Service;
-                usbData.DriverName = string.IsNullOrEmpty(usbDevice.Service) ? null : systemDriver[usbDevice.Service];
+                usbData.DriverName = string.IsNullOrEmpty(usbDevice.Service) ? null : systemDriver.GetValueOrDefault(usbDevice.Service);
                 if (usbDevice.HardwareIds != null)
                 {
                     usbData.HardwareIds.AddRange(usbDevice.HardwareIds);
@@ -274,7 +274,7 @@ namespace Torritix.TechHub.Plugins
             {
                 this.log.Error("Failure during USB diagnostics").Debug($"{nameof(this.CreateUSBData)}: An exception occurred while creating {nameof(deviceInstanceId)} : {ex}");
                 usbDevices.Remove(deviceInstanceId);
-                return null;
+                return new UsbInfo { DeviceInstanceId = deviceInstanceId };
             }
         }
 
