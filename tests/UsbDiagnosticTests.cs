@@ -57,7 +57,7 @@ namespace Torritix.TechHub.Plugins.Tests
 
             // A device that the device rows lack keeps what its port tells.
             var unlisted = info[@"UsbPort_USB\VID_0E8F&PID_0022\7&1C0FFEE&0&4"];
-            Assert.Equal((null, "Gamepad", DeviceSpeed.LowSpeed, 100), (unlisted.Name, unlisted.DeviceName, unlisted.UsbDeviceSpeed, unlisted.USBMaxBusPowerConsumptionInmA));
+            Assert.Equal((null, "Gamepad", DeviceSpeed.LowSpeed, 100, "A.1.0"), (unlisted.Name, unlisted.DeviceName, unlisted.UsbDeviceSpeed, unlisted.USBMaxBusPowerConsumptionInmA, unlisted.DeviceVersion));
 
             Assert.Equal(("UsbPort_0", "USB Ports", true), (entries.Last().DeviceItemId, entries.Last().Description, entries.Last().IsTestable));
         }

@@ -385,8 +385,8 @@ namespace Torritix.TechHub.Plugins
             }
 
             // Major
-            var number = int.Parse(deviceRevision.Substring(0, 2), NumberStyles.Integer);
-            var version = new StringBuilder(number.ToString() + ".");
+            var number = int.Parse(deviceRevision.Substring(0, 2), NumberStyles.HexNumber);
+            var version = new StringBuilder(number.ToString("X") + ".");
 
             // Minor
             number = int.Parse(deviceRevision.Substring(2, 1), NumberStyles.HexNumber);
