@@ -114,7 +114,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                this.log.Error($"Failure executing the USB Telemetry Data Collection.").Debug(ex, nameof(this.CollectData));
+                this.log.Error(UsbDiagnostic.CollectErrorMessage).Debug(ex, nameof(this.CollectData));
                 return new List<CommodityDataCommonFormat>();
             }
         }
@@ -188,7 +188,7 @@ namespace Torritix.TechHub.Plugins
                     }
                     else
                     {
-                        this.log.Error($"Failure during USB diagnostics").Debug($"{nameof(this.AddUsbDevices)}: No USB hub found for {port.PortNumber}.");
+                        this.log.Error(UsbDiagnostic.ErrorMessage).Debug($"{nameof(this.AddUsbDevices)}: No USB hub found for {port.PortNumber}.");
                     }
                 }
                 else
@@ -237,7 +237,7 @@ namespace Torritix.TechHub.Plugins
                 var usbData = new UsbInfo();
                 if (!usbDevices.TryGetValue(deviceInstanceId.ToString(), out var usbDevice))
                 {
-                    this.log.Error("Failure during USB diagnostics").Debug($"{nameof(this.CreateUSBData)}: No USB data found for {deviceInstanceId}.");
+                    this.log.Error(UsbDiagnostic.ErrorMessage).Debug($"{nameof(this.CreateUSBData)}: No USB data found for {deviceInstanceId}.");
                     usbData.DeviceInstanceId = deviceInstanceId;
                     return usbData;
                 }
@@ -272,7 +272,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                this.log.Error("Failure during USB diagnostics").Debug($"{nameof(this.CreateUSBData)}: An exception occurred while creating {nameof(deviceInstanceId)} : {ex}");
+                this.log.Error(UsbDiagnostic.ErrorMessage).Debug($"{nameof(this.CreateUSBData)}: An exception occurred while creating {nameof(deviceInstanceId)} : {ex}");
                 usbDevices.Remove(deviceInstanceId);
                 return new UsbInfo { DeviceInstanceId = deviceInstanceId };
             }
@@ -431,7 +431,7 @@ namespace Torritix.TechHub.Plugins
             {
                 if (driverCollection == null)
                 {
-                    this.log.Error("Failure during USB diagnostics").Debug("Unknown error during SystemDriver WMI query");
+                    this.log.Error(UsbDiagnostic.ErrorMessage).Debug("Unknown error during SystemDriver WMI query");
                     return;
                 }
 
