@@ -26,7 +26,7 @@ namespace Torritix.TechHub.Plugins
         private const string LogId = "UsbDiag";
         private const string Version = "1.0.0.0";
         private const string Description = "Run USB diagnostic test";
-        private UIEngine.uiEngineServerInterfaces UiEngineInterfaceProxy = null;
+        private UIEngine.uiEngineServerInterfaces UiEngineInterfaceProxy;
         private IUsbInfoRetriever _retriever;
         internal const string IdmName = "USBPortIDM";
         internal const string ErrorMessage = "Failure during USB diagnostics";
@@ -55,7 +55,7 @@ namespace Torritix.TechHub.Plugins
         {
             if (RDPHelper.IsRemoteSession(ProcessID) == true)
             {
-                _log.Verbose($"Cannot run USB test in Remote session");
+                _log.Verbose("Cannot run USB test in Remote session");
                 return false;
             }
 
@@ -169,12 +169,10 @@ namespace Torritix.TechHub.Plugins
 
                                     while (testFinalResult == "")
                                     {
-                                        var statusReadTask = UiEngineInterfaceProxy.GetTestStatus();
-                                        testFinalResult = await statusReadTask;
+                                        testFinalResult = await UiEngineInterfaceProxy.GetTestStatus();
                                     }
 
-                                    var ErrorReadTask = UiEngineInterfaceProxy.GetTestErrorCodes();
-                                    var testErrorCodeList = await ErrorReadTask;
+                                    var testErrorCodeList = await UiEngineInterfaceProxy.GetTestErrorCodes();
                                }
 
                                progressData.Duration = DateTimeOffset.UtcNow.ToTimestamp() - progressData.StartTime;

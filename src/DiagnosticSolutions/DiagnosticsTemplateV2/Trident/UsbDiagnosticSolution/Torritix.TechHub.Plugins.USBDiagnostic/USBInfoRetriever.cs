@@ -235,7 +235,7 @@ namespace Torritix.TechHub.Plugins
             try
             {
                 var usbData = new UsbInfo();
-                if (!usbDevices.TryGetValue(deviceInstanceId.ToString(), out var usbDevice))
+                if (!usbDevices.TryGetValue(deviceInstanceId, out var usbDevice))
                 {
                     this.log.Error(UsbDiagnostic.ErrorMessage).Debug($"{nameof(this.CreateUSBData)}: No USB data found for {deviceInstanceId}.");
                     usbData.DeviceInstanceId = deviceInstanceId;
