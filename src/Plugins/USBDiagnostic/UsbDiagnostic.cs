@@ -14,8 +14,6 @@ using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
 using Google.Protobuf.WellKnownTypes;
 using Utilities;
-using Exception = System.Exception;
-using Type = Torritix.TechHub.DiagnosticResults.UsbDiagnosticType;
 namespace Torritix.TechHub.Plugins
 {
     [Plugin(Id, Name, Version = Version, Description = Description)]
@@ -116,7 +114,7 @@ namespace Torritix.TechHub.Plugins
             return "idiag.usb.test";
         }
 
-        private async Task<UsbDiagnosticResult> RunTestAsync(Type diagnosticType, string itemId,
+        private async Task<UsbDiagnosticResult> RunTestAsync(UsbDiagnosticType diagnosticType, string itemId,
             IProgress<ProgressUpdate> progress, int deviceIndex, int totalDeviceCount, CancellationToken cancellationToken)
         {
             var result = new UsbDiagnosticResult
